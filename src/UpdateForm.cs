@@ -111,7 +111,7 @@ namespace BrasaLor
                 await Task.Delay(1500);
                 Application.Exit();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 try
                 {
@@ -135,6 +135,14 @@ namespace BrasaLor
                 }
 
                 progressBar.Value = 0;
+
+                LogManagerTally.Write($"Update Error: {ex}", LogType.Error);
+
+                MessageBox.Show(
+                    "Update failed.\r\n\r\n" + ex.Message,
+                    "IxneLin Update",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
             }
         }
 
