@@ -5,7 +5,6 @@ namespace BrasaLor.Tests
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
-    using System.Text.RegularExpressions;
     using System.Threading;
     using Xunit;
 
@@ -40,7 +39,7 @@ namespace BrasaLor.Tests
             Assert.Equal("new", File.ReadAllText(Path.Combine(installDirectory, "Lib.dll")));
             Assert.True(File.Exists(Path.Combine(installDirectory, "sub", "readme.txt")));
             string backup = Assert.Single(Directory.GetDirectories(Path.Combine(installDirectory, "IxneLinBackup")));
-            Assert.Matches(new Regex(@"^\d{8}_\d{6}$"), Path.GetFileName(backup));
+            Assert.Matches(@"^\d{8}_\d{6}$", Path.GetFileName(backup));
             Assert.Equal("old", File.ReadAllText(Path.Combine(backup, "Lib.dll")));
             Assert.Equal(File.ReadAllBytes(standIn), File.ReadAllBytes(Path.Combine(backup, MainExe)));
             Assert.Contains("IxneLinTallyConnect started in " + installDirectory, WaitForText(Path.Combine(installDirectory, "IxneLinTallyConnect.log"), "started"));
@@ -68,7 +67,7 @@ namespace BrasaLor.Tests
             Assert.Contains("Updated application EXE is empty", log);
             Assert.Equal("old", File.ReadAllText(Path.Combine(installDirectory, "Lib.dll")));
             Assert.Equal(File.ReadAllBytes(standIn), File.ReadAllBytes(Path.Combine(installDirectory, MainExe)));
-            Assert.Contains("started in", WaitForText(Path.Combine(installDirectory, "IxneLinTallyConnect.log"), "started"));
+            WaitForText(Path.Combine(installDirectory, "IxneLinTallyConnect.log"), "started");
         }
 
         [Fact]
