@@ -155,11 +155,11 @@ namespace BrasaLor
                 {
                     throw new Exception("Backup directory was not found:\r\n" + backupDirectory);
                 }
-                string[] backupFiles = Directory.GetFiles(backupDirectory, "*.*", SearchOption.TopDirectoryOnly);
+                string[] backupFiles = Directory.GetFiles(backupDirectory, "*.*", SearchOption.AllDirectories);
                 foreach (string backupFile in backupFiles)
                 {
-                    string fileName = Path.GetFileName(backupFile);
-                    string destinationFile = Path.Combine(installDirectory, fileName);
+                    string relativePath = backupFile.Substring(backupDirectory.Length).TrimStart(Path.DirectorySeparatorChar);
+                    string destinationFile = Path.Combine(installDirectory, relativePath);
                     File.Copy(backupFile, destinationFile, true);
                 }
                 SetStatus("Rollback completed successfully.", 85);
@@ -234,6 +234,11 @@ namespace BrasaLor
                     }
                 });
 
+                foreach (Process process in processes)
+                {
+                    process.Dispose();
+                }
+
                 if (!exists)
                 {
                     return;
@@ -252,15 +257,16 @@ namespace BrasaLor
             string backupFolder = Path.Combine(backupRoot, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
             Directory.CreateDirectory(backupFolder);
 
-            string[] filesToBackup = Directory.GetFiles(installDirectory, "*.*", SearchOption.TopDirectoryOnly)
+            string[] filesToBackup = Directory.GetFiles(installDirectory, "*.*", SearchOption.AllDirectories)
                 .Where(file =>
-                    file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ||
-                    file.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
+                    !file.StartsWith(backupRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 .ToArray();
 
             foreach (string file in filesToBackup)
             {
-                string destinationFile = Path.Combine(backupFolder, Path.GetFileName(file));
+                string relativePath = file.Substring(installDirectory.Length).TrimStart(Path.DirectorySeparatorChar);
+                string destinationFile = Path.Combine(backupFolder, relativePath);
+                Directory.CreateDirectory(Path.GetDirectoryName(destinationFile));
                 File.Copy(file, destinationFile, true);
             }
 

@@ -61,11 +61,14 @@ namespace BrasaLor.Tests
             File.Copy(standIn, Path.Combine(installDirectory, MainExe));
             string emptyExe = Path.Combine(root, "empty.exe");
             File.WriteAllBytes(emptyExe, new byte[0]);
+            Directory.CreateDirectory(Path.Combine(installDirectory, "sub"));
+            File.WriteAllText(Path.Combine(installDirectory, "sub", "readme.txt"), "old");
 
             string log = RunUntilFailure(MakeZip(emptyExe, "new"));
 
             Assert.Contains("Updated application EXE is empty", log);
             Assert.Equal("old", File.ReadAllText(Path.Combine(installDirectory, "Lib.dll")));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(installDirectory, "sub", "readme.txt")));
             Assert.Equal(File.ReadAllBytes(standIn), File.ReadAllBytes(Path.Combine(installDirectory, MainExe)));
             WaitForText(Path.Combine(installDirectory, "IxneLinTallyConnect.log"), "started");
         }
