@@ -155,13 +155,7 @@ namespace BrasaLor
                 {
                     throw new Exception("Backup directory was not found:\r\n" + backupDirectory);
                 }
-                string[] backupFiles = Directory.GetFiles(backupDirectory, "*.*", SearchOption.AllDirectories);
-                foreach (string backupFile in backupFiles)
-                {
-                    string relativePath = backupFile.Substring(backupDirectory.Length).TrimStart(Path.DirectorySeparatorChar);
-                    string destinationFile = Path.Combine(installDirectory, relativePath);
-                    File.Copy(backupFile, destinationFile, true);
-                }
+                CopyDirectory(backupDirectory, installDirectory);
                 SetStatus("Rollback completed successfully.", 85);
             }
             catch (Exception ex)
